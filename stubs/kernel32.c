@@ -6,6 +6,7 @@
  */
 #include <errno.h>
 #include <fcntl.h>
+#include <iconv.h>
 #include <stdint.h>
 #include <unistd.h>
 
@@ -24,22 +25,15 @@ static int win32_error(int error)
 /* The path comes as UTF-16 (CharSet.Unicode); open() wants UTF-8. */
 static int to_utf8(const uint16_t *in, char *out, size_t size)
 {
-    size_t n = 0;
-    for (; *in; in++)
-    {
-        uint32_t c = *in;
-        if (c >= 0xD800 && c < 0xDC00 && in[1] >= 0xDC00 && in[1] < 0xE000)
-        {
-            c = 0x10000 + ((c - 0xD800) << 10) + (*++in - 0xDC00);
-        }
-        if (n + 4 >= size) return 0;
-        if (c < 0x80) out[n++] = (char)c;
-        else if (c < 0x800) { out[n++] = (char)(0xC0 | c >> 6); out[n++] = (char)(0x80 | (c & 0x3F)); }
-        else if (c < 0x10000) { out[n++] = (char)(0xE0 | c >> 12); out[n++] = (char)(0x80 | (c >> 6 & 0x3F)); out[n++] = (char)(0x80 | (c & 0x3F)); }
-        else { out[n++] = (char)(0xF0 | c >> 18); out[n++] = (char)(0x80 | (c >> 12 & 0x3F)); out[n++] = (char)(0x80 | (c >> 6 & 0x3F)); out[n++] = (char)(0x80 | (c & 0x3F)); }
-    }
-    out[n] = 0;
-    return 1;
+    size_t units = 0;
+    while (in[units]) units++;
+    char *from = (char *)in, *to = out;
+    size_t left = units * sizeof *in, room = size - 1;
+    iconv_t utf16 = iconv_open("UTF-8", "UTF-16LE");
+    size_t result = iconv(utf16, &from, &left, &to, &room);
+    iconv_close(utf16);
+    *to = 0;
+    return result != (size_t)-1;
 }
 
 /* Opens an existing path for reading and writing, creating nothing; -1 on failure. */
