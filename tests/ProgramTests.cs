@@ -14,9 +14,10 @@ public class ProgramTests : IDisposable
 
     public ProgramTests()
     {
+        var receipt = CommandScript.EscPosReceipt(58);
         script = Path.Combine(dir, "receipt.txt");
-        File.WriteAllText(script, CommandScript.EscPosReceipt(58));
-        expected = CommandScript.Compile(File.ReadAllText(script), CommandKind.EscPos);
+        File.WriteAllText(script, receipt);
+        expected = CommandScript.Compile(receipt, CommandKind.EscPos);
     }
 
     public void Dispose() => Directory.Delete(dir, true);
