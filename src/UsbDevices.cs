@@ -147,7 +147,7 @@ internal static class UsbDevices
                 }
             }
         }
-        catch (UnauthorizedAccessException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
         {
             // Some enterprise policies deny printer registry access.
         }
@@ -201,7 +201,7 @@ internal static class UsbDevices
                 }
             }
         }
-        catch (UnauthorizedAccessException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
         {
             // Enterprise policies may deny access to SYSTEM enumeration keys.
         }
