@@ -302,10 +302,9 @@ internal static class UsbDevices
     {
         path = "";
         info = new SpDevInfoData { cbSize = Marshal.SizeOf<SpDevInfoData>() };
-        var size = 0;
         // The first call has no buffer and is expected to fail while reporting the needed size. A
         // success or a zero size means there is nothing to read.
-        if (SetupDiGetDeviceInterfaceDetail(set, ref interfaceData, IntPtr.Zero, 0, out size, IntPtr.Zero) ||
+        if (SetupDiGetDeviceInterfaceDetail(set, ref interfaceData, IntPtr.Zero, 0, out var size, IntPtr.Zero) ||
             size <= 0)
         {
             return false;
